@@ -42,7 +42,7 @@ internal sealed class DashScopeWebSocketChannel : IAsyncDisposable
     /// <param name="apiKey">DashScope API Key（以 <c>bearer</c> 形式放入 <c>Authorization</c> 头）。</param>
     /// <param name="workspaceId">业务空间 ID（
     ///   为空字符串时省略 <c>X-DashScope-WorkSpace</c> 头）。</param>
-    /// <param name="connectTimeout">握手超时；超时抛 <see cref="DashScopeErrorCode.NetworkUnavailable"/>。</param>
+    /// <param name="connectTimeout">握手超时；超时抛 <see cref="DashScopeErrorCode.NetworkError"/>。</param>
     /// <param name="ct">取消令牌。</param>
     public async Task ConnectAsync(Uri url, string apiKey, string? workspaceId,
         TimeSpan connectTimeout, CancellationToken ct)
@@ -68,19 +68,19 @@ internal sealed class DashScopeWebSocketChannel : IAsyncDisposable
         catch (WebSocketException ex)
         {
             // The handshake status is read from the exception message text: a message containing
-            // "401" or "403" maps to AuthenticationFailed, and anything else maps to
-            // NetworkUnavailable.
+            // "401" or "403" maps to AuthFailed, and anything else maps to
+            // NetworkError.
             throw new DashScopeException(
                 ex.Message.Contains("401") || ex.Message.Contains("403")
-                    ? DashScopeErrorCode.AuthenticationFailed
-                    : DashScopeErrorCode.NetworkUnavailable,
-                "WebSocket 握手失败: " + ex.Message, inner: ex);
+                    ? DashScopeErrorCode.AuthFailed
+                    : DashScopeErrorCode.NetworkError,
+                "WebSocket 握手失败: " + ex.Message, innerException: ex);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             // Reached only when the timeout fired. Cancellation by the caller skips this filter
             // and propagates as OperationCanceledException.
-            throw new DashScopeException(DashScopeErrorCode.NetworkUnavailable,
+            throw new DashScopeException(DashScopeErrorCode.NetworkError,
                 $"WebSocket 连接超时（{connectTimeout.TotalSeconds:0.#}s）: {url}");
         }
 
@@ -89,7 +89,7 @@ internal sealed class DashScopeWebSocketChannel : IAsyncDisposable
         _receiveLoop = Task.Run(ReceiveLoopAsync);
     }
 
-    /// <summary>发送 JSON 文本帧。连接不可用时抛 <see cref="DashScopeErrorCode.ConnectionUnusable"/>。</summary>
+    /// <summary>发送 JSON 文本帧。连接不可用时抛 <see cref="DashScopeErrorCode.SocketClosed"/>。</summary>
     /// <exception cref="DashScopeException">连接已断开或当前不可发送。</exception>
     public async Task SendTextAsync(string text, CancellationToken ct)
     {
@@ -104,7 +104,7 @@ internal sealed class DashScopeWebSocketChannel : IAsyncDisposable
         }
     }
 
-    /// <summary>发送二进制帧。连接不可用时抛 <see cref="DashScopeErrorCode.ConnectionUnusable"/>。</summary>
+    /// <summary>发送二进制帧。连接不可用时抛 <see cref="DashScopeErrorCode.SocketClosed"/>。</summary>
     /// <exception cref="DashScopeException">连接已断开或当前不可发送。</exception>
     public async Task SendBinaryAsync(ReadOnlyMemory<byte> data, CancellationToken ct)
     {
@@ -118,9 +118,9 @@ internal sealed class DashScopeWebSocketChannel : IAsyncDisposable
         }
     }
 
-    /// <summary>连接断开导致帧未发出（<see cref="DashScopeErrorCode.ConnectionUnusable"/>）。</summary>
+    /// <summary>连接断开导致帧未发出（<see cref="DashScopeErrorCode.SocketClosed"/>）。</summary>
     private static DashScopeException Unusable(WebSocketException ex) =>
-        new(DashScopeErrorCode.ConnectionUnusable, "连接已不可用，本帧未能发出: " + ex.Message, inner: ex);
+        new(DashScopeErrorCode.SocketClosed, "连接已不可用，本帧未能发出: " + ex.Message, innerException: ex);
 
     /// <summary>尽力中止连接：取消收包线程、尽力发送 close 帧（最多等待 200ms），
     /// 并短暂等待收包线程结束。</summary>

@@ -72,8 +72,8 @@ internal sealed class QwenRealtimeChannel : IAsyncDisposable
         }
         catch (Exception ex)
         {
-            throw new DashScopeException(DashScopeErrorCode.ConnectionFailed,
-                "WebSocket 连接失败: " + ex.Message, sessionId: SessionId, inner: ex);
+            throw new DashScopeException(DashScopeErrorCode.NetworkError,
+                "WebSocket 连接失败: " + ex.Message, taskId: SessionId, innerException: ex);
         }
 
         // 等待 session.created（带启动超时）。
@@ -99,7 +99,7 @@ internal sealed class QwenRealtimeChannel : IAsyncDisposable
                     // awaiting rethrows it.
                     await _createdTcs.Task.ConfigureAwait(false); // 抛出连接异常
                 }
-                throw new DashScopeException(DashScopeErrorCode.ConnectTimeout,
+                throw new DashScopeException(DashScopeErrorCode.ConnectionTimeout,
                     $"等待 session.created 超时（{startTimeout.TotalSeconds:0.#}s）: {_url}");
             }
         }
@@ -114,7 +114,7 @@ internal sealed class QwenRealtimeChannel : IAsyncDisposable
 
     /// <summary>
     /// 发送一条原始客户端事件 JSON。连接未建立或已关闭时抛出当前通道故障，
-    /// 无故障记录时抛 <see cref="DashScopeErrorCode.NotConnected"/>。
+    /// 无故障记录时抛 <see cref="DashScopeErrorCode.StateInvalid"/>。
     /// </summary>
     public Task SendRawEventAsync(string frame, CancellationToken ct)
     {
@@ -129,7 +129,7 @@ internal sealed class QwenRealtimeChannel : IAsyncDisposable
     }
 
     /// <summary>
-    /// 按模式结束会话：非 CloseOnly 时仅发送一次 <c>session.finish</c>；Graceful 模式等待服务端
+    /// 按模式结束会话：非 CloseOnly 时仅发送一次 <c>session.finish</c>；FinishAndWait 模式等待服务端
     /// <c>session.finished</c>（带超时），其余模式直接中止连接。
     /// </summary>
     public async Task FinishAsync(string finishFrame, QwenRealtimeFinishMode mode, TimeSpan stopTimeout, CancellationToken ct)
@@ -149,16 +149,16 @@ internal sealed class QwenRealtimeChannel : IAsyncDisposable
             {
                 await channel.SendTextAsync(finishFrame, ct).ConfigureAwait(false);
             }
-            catch (DashScopeException ex) when (ex.Code is DashScopeErrorCode.ConnectionFailed
-                or DashScopeErrorCode.ConnectionUnusable)
+            catch (DashScopeException ex) when (ex.Code is DashScopeErrorCode.NetworkError
+                or DashScopeErrorCode.SocketClosed)
             {
                 // A send that fails because the connection is gone ends the call here.
                 return;
             }
         }
 
-        // Every mode except Graceful tears down right after the finish frame, without waiting.
-        if (mode != QwenRealtimeFinishMode.Graceful)
+        // Every mode except FinishAndWait tears down right after the finish frame, without waiting.
+        if (mode != QwenRealtimeFinishMode.FinishAndWait)
         {
             await AbortAsync().ConfigureAwait(false); // 不等待服务端 session.finished。
             return;
@@ -188,7 +188,7 @@ internal sealed class QwenRealtimeChannel : IAsyncDisposable
                     }
                     await _finishedTcs.Task.ConfigureAwait(false); // 抛出服务端错误或连接异常。
                 }
-                throw new DashScopeException(DashScopeErrorCode.FinishTimeout,
+                throw new DashScopeException(DashScopeErrorCode.StopTimeout,
                     $"等待 session.finished 超时（{stopTimeout.TotalSeconds:0.#}s），SessionId={SessionId}");
             }
             catch (DashScopeException) when (_closed)
@@ -215,11 +215,11 @@ internal sealed class QwenRealtimeChannel : IAsyncDisposable
         _channel = null; // 先发布中止态：后续发送直接判为未连接。
         _localClose = true; // 主动中止：随后的连接关闭不视为故障。
         // ??= keeps an earlier connection fault as what later sends throw.
-        _fault ??= new DashScopeException(DashScopeErrorCode.ConnectionUnusable, "会话已取消。",
-            sessionId: SessionId);
+        _fault ??= new DashScopeException(DashScopeErrorCode.SocketClosed, "会话已取消。",
+            taskId: SessionId);
         await channel.DisposeAsync().ConfigureAwait(false);
-        var cancelled = new DashScopeException(DashScopeErrorCode.ConnectionUnusable, "会话已取消。",
-            sessionId: SessionId);
+        var cancelled = new DashScopeException(DashScopeErrorCode.SocketClosed, "会话已取消。",
+            taskId: SessionId);
         // TrySetException does nothing on an already completed TCS; any remaining waiter is
         // released with "cancelled".
         _createdTcs.TrySetException(cancelled);
@@ -267,8 +267,8 @@ internal sealed class QwenRealtimeChannel : IAsyncDisposable
                 // A server error fails only the session.created wait. Once that wait has
                 // completed, the error reaches the application only through OnServerEvent.
                 _createdTcs.TrySetException(new DashScopeException(
-                    DashScopeErrorCode.ServerReportedError, "服务端错误: " + (message ?? "unknown"),
-                    sessionId: SessionId,
+                    DashScopeErrorCode.ServerError, "服务端错误: " + (message ?? "unknown"),
+                    taskId: SessionId,
                     serverErrorCode: code, serverErrorMessage: message));
                 OnServerEvent?.Invoke(type, root);
                 break;
@@ -289,10 +289,10 @@ internal sealed class QwenRealtimeChannel : IAsyncDisposable
             return;
         }
         var fault = error == null
-            ? new DashScopeException(DashScopeErrorCode.ConnectionUnusable, "连接被服务端关闭。",
-                sessionId: SessionId)
-            : new DashScopeException(DashScopeErrorCode.ConnectionFailed, "连接异常中断: " + error.Message,
-                sessionId: SessionId, inner: error);
+            ? new DashScopeException(DashScopeErrorCode.SocketClosed, "连接被服务端关闭。",
+                taskId: SessionId)
+            : new DashScopeException(DashScopeErrorCode.NetworkError, "连接异常中断: " + error.Message,
+                taskId: SessionId, innerException: error);
         _fault = fault;
         // 向仍在等待的会话层投递故障，并仅上报一次故障回调。
         var sessionLayerWasOpen = !_createdTcs.Task.IsCompleted || !_finishedTcs.Task.IsCompleted;
@@ -312,10 +312,10 @@ internal sealed class QwenRealtimeChannel : IAsyncDisposable
     }
 
     /// <summary>
-    /// 构造“连接不可用”异常，附当前通道故障（<see cref="DashScopeErrorCode.NotConnected"/>）。
+    /// 构造“连接不可用”异常，附当前通道故障（<see cref="DashScopeErrorCode.StateInvalid"/>）。
     /// </summary>
-    private DashScopeException NotConnected() => _fault ?? new DashScopeException(DashScopeErrorCode.NotConnected,
-        "连接未建立或已关闭。", sessionId: SessionId);
+    private DashScopeException NotConnected() => _fault ?? new DashScopeException(DashScopeErrorCode.StateInvalid,
+        "连接未建立或已关闭。", taskId: SessionId);
 
     public async ValueTask DisposeAsync()
     {

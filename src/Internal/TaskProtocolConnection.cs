@@ -260,7 +260,7 @@ internal sealed class TaskProtocolConnection : IAsyncDisposable
                 var msg = JsonRead.AsString(JsonRead.Prop(h, "error_message"));
                 var ex = new DashScopeException(DashScopeErrorCode.ServerError,
                     "服务端任务失败: " + (msg ?? "未知错误"),
-                    errorCode: code, errorMessage: msg, requestId: TaskId);
+                    serverErrorCode: code, serverErrorMessage: msg, requestId: TaskId);
                 // Both waits fail, so whichever of start or finish is pending sees the server
                 // error.
                 _startedTcs.TrySetException(ex);

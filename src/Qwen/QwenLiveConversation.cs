@@ -35,14 +35,14 @@ public sealed class QwenLiveConversation : IAsyncDisposable
         DashScopeAuth.EnsureDashScopeUrl(options.Url);
         if (!ModelRouting.IsQwenAudioLiveModel(options.Model))
         {
-            throw new DashScopeException(DashScopeErrorCode.InvalidArgument, $"{options.Model} 不是 qwen-audio-*-live 模型。qwen-audio-*-realtime 请改用 DashScope.Qwen.QwenRealtimeConversation。");
+            throw new DashScopeException(DashScopeErrorCode.IllegalParam, $"{options.Model} 不是 qwen-audio-*-live 模型。qwen-audio-*-realtime 请改用 DashScope.Qwen.QwenRealtimeConversation。");
         }
 
         // Responses delegation needs a backend model name; BuildSessionUpdate writes it under
         // delegation.responses.
         if (options.Delegation == QwenLiveDelegationMode.Responses && string.IsNullOrWhiteSpace(options.ResponsesModel))
         {
-            throw new DashScopeException(DashScopeErrorCode.InvalidArgument, "Delegation.Responses 必须同时给出 ResponsesModel（如 qwen4-max）。");
+            throw new DashScopeException(DashScopeErrorCode.IllegalParam, "Delegation.Responses 必须同时给出 ResponsesModel（如 qwen4-max）。");
         }
 
         _channel = new QwenRealtimeChannel(QwenRealtimeConversation.BuildUrl(options.Url, options.Model), DashScopeAuth.ResolveApiKey(options.ApiKey), options.WorkspaceId, options.ConnectTimeout)
@@ -62,7 +62,7 @@ public sealed class QwenLiveConversation : IAsyncDisposable
         // throws instead of opening another channel.
         if (Interlocked.CompareExchange(ref _state, 1, 0) != 0)
         {
-            throw new DashScopeException(DashScopeErrorCode.RealtimeStateInvalid, "会话已建立或已释放。");
+            throw new DashScopeException(DashScopeErrorCode.StateInvalid, "会话已建立或已释放。");
         }
 
         return ConnectCoreAsync(ct);
@@ -336,7 +336,7 @@ public sealed class QwenLiveConversation : IAsyncDisposable
                 JsonNode? error = JsonRead.Prop(root, "error");
                 ErrorOccurred?.Invoke(this, new DashScopeErrorEventArgs
                 {
-                    Code = DashScopeErrorCode.RealtimeServerError,
+                    Code = DashScopeErrorCode.ServerError,
                     ServerErrorCode = JsonRead.AsString(JsonRead.Prop(error, "code")),
                     ServerErrorMessage = JsonRead.AsString(JsonRead.Prop(error, "message")),
                     TaskId = SessionId

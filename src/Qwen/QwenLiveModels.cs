@@ -26,13 +26,3 @@ public enum QwenLiveDelegationMode
 
     None
 }
-
-/// <summary>轮次检测方式。</summary>
-public enum QwenTurnDetectionMode
-{
-    ServerVad,
-
-    SmartTurn,
-
-    PushToTalk
-}

@@ -55,7 +55,7 @@ public sealed class CosyVoiceSpeechSynthesizer : IAsyncDisposable
         // after StopAsync has set the state to 2, throws, so each instance runs one synthesis.
         if (Interlocked.CompareExchange(ref _state, 1, 0) != 0)
         {
-            throw new DashScopeException(ErrorCodes.ClientInvalidState,
+            throw new DashScopeException(DashScopeErrorCode.StateInvalid,
                 $"当前状态不允许 StartAsync（TaskId={TaskId}）。");
         }
         var payload = BuildRunTaskPayload(_options);
@@ -77,7 +77,7 @@ public sealed class CosyVoiceSpeechSynthesizer : IAsyncDisposable
         ArgumentNullException.ThrowIfNull(text);
         if (_state != 1)
         {
-            throw new DashScopeException(ErrorCodes.ClientInvalidState,
+            throw new DashScopeException(DashScopeErrorCode.StateInvalid,
                 "合成任务未就绪（需 StartAsync 成功后、StopAsync 之前送文本）。");
         }
         var json = JsonBuilder.Build(w =>
@@ -100,13 +100,13 @@ public sealed class CosyVoiceSpeechSynthesizer : IAsyncDisposable
 
     /// <summary>
     /// 结束合成（发 finish-task、等 task-finished）。
-    /// 状态既非活跃也非已停止时抛 <see cref="ErrorCodes.ClientInvalidState"/>（design §5.5、AC-7）。
+    /// 状态既非活跃也非已停止时抛 <see cref="DashScopeErrorCode.StateInvalid"/>（design §5.5、AC-7）。
     /// </summary>
     public async Task StopAsync(CancellationToken ct = default)
     {
         if (_state != 1 && _state != 2)
         {
-            throw new DashScopeException(ErrorCodes.ClientInvalidState,
+            throw new DashScopeException(DashScopeErrorCode.StateInvalid,
                 $"当前状态不允许 StopAsync（TaskId={TaskId}）。");
         }
 
@@ -222,7 +222,7 @@ public sealed class CosyVoiceSpeechSynthesizer : IAsyncDisposable
                 // ??= keeps a failure already reported through Failed instead of replacing it with
                 // the send-side exception.
                 failure ??= e as DashScopeException
-                             ?? new DashScopeException(ErrorCodes.UnexpectedError, e.Message, null, null, null, null, e);
+                             ?? new DashScopeException(DashScopeErrorCode.NetworkError, e.Message, null, null, null, null, e);
             }
             finally
             {

@@ -58,7 +58,7 @@ public sealed class SambertSpeechSynthesizer : IAsyncDisposable
         // so a finished instance can never start a second task.
         int prev = Interlocked.CompareExchange(ref _state, 1, 0);
         if (prev != 0)
-            throw new DashScopeException(DashScopeErrorCode.WrongState,
+            throw new DashScopeException(DashScopeErrorCode.StateInvalid,
                 $"当前状态不允许 StartAsync（TaskId={TaskId}）。一个实例只跑一个任务。");
         var connection = new TaskProtocolConnection(
             new Uri(_options.Url),
@@ -97,7 +97,7 @@ public sealed class SambertSpeechSynthesizer : IAsyncDisposable
     public async Task WaitFinishedAsync(CancellationToken ct = default)
     {
         JsonObject finishedPayload = await (_connection
-                ?? throw new DashScopeException(DashScopeErrorCode.WrongState, "任务未启动（先 StartAsync）。"))
+                ?? throw new DashScopeException(DashScopeErrorCode.StateInvalid, "任务未启动（先 StartAsync）。"))
             .WaitFinishedAsync(_options.StopTimeout, ct)
             .ConfigureAwait(false);
         Usage = CosyVoiceSpeechSynthesizer.ParseUsage(finishedPayload);
@@ -169,7 +169,7 @@ public sealed class SambertSpeechSynthesizer : IAsyncDisposable
         async Task WaitFinishedInBackgroundAsync()
         {
             try { await WaitFinishedAsync(ct).ConfigureAwait(false); }
-            catch (Exception ex) { failure ??= ex as DashScopeException ?? new DashScopeException(DashScopeErrorCode.WsRecvFail, ex.Message, innerException: ex); completed.TrySetResult(); }
+            catch (Exception ex) { failure ??= ex as DashScopeException ?? new DashScopeException(DashScopeErrorCode.NetworkError, ex.Message, innerException: ex); completed.TrySetResult(); }
             finally { channel.Writer.TryComplete(); }
         }
     }

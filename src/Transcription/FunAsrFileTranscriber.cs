@@ -202,8 +202,8 @@ public sealed class FunAsrFileTranscriber : IDisposable
             throw new DashScopeException(
                 240075,
                 $"转写任务未成功：{result.TaskStatus} {result.Message}",
-                serverCode: result.Code,
-                serverMessage: result.Message,
+                serverErrorCode: result.Code,
+                serverErrorMessage: result.Message,
                 taskId: result.TaskId);
         }
 

@@ -36,7 +36,7 @@ public sealed class FunAsrFlashFileTranscriber : IDisposable
         ArgumentNullException.ThrowIfNull(request);
 
         HttpRequestMessage message = await BuildRequestAsync(request, sse: false, ct).ConfigureAwait(false);
-        string text = await _http.SendAsStringAsync(message, ct, operation: "Flash 转写").ConfigureAwait(false);
+        string text = await _http.SendAsStringAsync(message, ct, context: "Flash 转写").ConfigureAwait(false);
         JsonNode root = DashScopeHttp.ParseJson(text) ?? throw DashScopeHttp.InvalidResponse("Flash 转写", text);
         JsonNode? output = JsonRead.Prop(root, "output");
         JsonNode? sentence = JsonRead.Prop(output, "sentence");

@@ -13,6 +13,7 @@ builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 string apiKey = app.Configuration["ApiKey"]
     ?? throw new InvalidOperationException("Set the key that the stand-in accepts: --ApiKey <key>.");
+var files = new FileTasks();
 
 app.UseWebSockets();
 // The service's paths are served under any prefix, so a URL such as
@@ -20,6 +21,11 @@ app.UseWebSockets();
 app.Run(async context =>
 {
     string path = context.Request.Path.Value ?? string.Empty;
+    if (files.TryServeTranscription(context, path, out var served))
+    {
+        await served;
+        return;
+    }
     string? auth = context.Request.Headers.Authorization;
     if (auth is null || !auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) || auth[7..] != apiKey)
     {
@@ -31,7 +37,7 @@ app.Run(async context =>
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
         await new InferenceSession(new Ws(socket)).RunAsync();
     }
-    else
+    else if (!await files.TryHandleAsync(context, path))
     {
         await Http.Error(context, 404, "NotFound", "No such path: " + path);
     }

@@ -37,6 +37,11 @@ app.Run(async context =>
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
         await new InferenceSession(new Ws(socket)).RunAsync();
     }
+    else if (path.EndsWith("/api-ws/v1/realtime", StringComparison.Ordinal) && context.WebSockets.IsWebSocketRequest)
+    {
+        using var socket = await context.WebSockets.AcceptWebSocketAsync();
+        await RealtimeSession.RunAsync(new Ws(socket), context.Request.Query["model"].ToString());
+    }
     else if (!await files.TryHandleAsync(context, path))
     {
         await Http.Error(context, 404, "NotFound", "No such path: " + path);

@@ -62,6 +62,10 @@ public abstract class Dialect(Ws ws)
 
     public static Dialect? For(Ws ws, string model)
     {
+        if (model.StartsWith("qwen-audio-", StringComparison.Ordinal) && model.Contains("-live", StringComparison.Ordinal))
+        {
+            return new LiveDialect(ws);
+        }
         bool realtime = (model.StartsWith("qwen-audio-", StringComparison.Ordinal) && model.Contains("-realtime", StringComparison.Ordinal))
             || (model.StartsWith("qwen", StringComparison.Ordinal) && model.Contains("-omni-", StringComparison.Ordinal)
                 && (model.Contains("realtime", StringComparison.Ordinal) || model.Contains("latest", StringComparison.Ordinal)))

@@ -18,7 +18,7 @@ public class RealtimeConversationTests
     {
         await using var conversation = new QwenRealtimeConversation(Options());
         var seen = new List<string>();
-        var done = new TaskCompletionSource<QwenResponseSummary>();
+        var done = new TaskCompletionSource<QwenResponseSummary>(TaskCreationOptions.RunContinuationsAsynchronously);
         string? heard = null, answered = null;
         int audioBytes = 0;
         conversation.UserSpeechStarted += (_, e) => seen.Add("started@" + e.AudioMs);
@@ -50,8 +50,8 @@ public class RealtimeConversationTests
         options.TurnDetectionMode = QwenTurnDetectionMode.PushToTalk;
         options.Modalities = ["text"];
         await using var conversation = new QwenRealtimeConversation(options);
-        var heard = new TaskCompletionSource<string>();
-        var answered = new TaskCompletionSource<string>();
+        var heard = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var answered = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         bool vad = false, audio = false;
         conversation.UserSpeechStarted += (_, _) => vad = true;
         conversation.AssistantAudioChunk += (_, _) => audio = true;
@@ -75,8 +75,8 @@ public class RealtimeConversationTests
         var options = Options();
         options.ToolsJson = """[{"type":"function","name":"get_weather","parameters":{"type":"object"}}]""";
         await using var conversation = new QwenRealtimeConversation(options);
-        var call = new TaskCompletionSource<QwenFunctionCallEventArgs>();
-        var answered = new TaskCompletionSource<string>();
+        var call = new TaskCompletionSource<QwenFunctionCallEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var answered = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         conversation.FunctionCallReceived += (_, e) => call.TrySetResult(e);
         conversation.AssistantTextCompleted += (_, e) => answered.TrySetResult(e.Text);
 

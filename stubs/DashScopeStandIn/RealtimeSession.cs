@@ -62,6 +62,11 @@ public abstract class Dialect(Ws ws)
 
     public static Dialect? For(Ws ws, string model)
     {
+        if (model.StartsWith("qwen", StringComparison.Ordinal) && model.Contains("-livetranslate-", StringComparison.Ordinal)
+            && model.Contains("realtime", StringComparison.Ordinal))
+        {
+            return new TranslateDialect(ws);
+        }
         if (model.StartsWith("qwen-audio-", StringComparison.Ordinal) && model.Contains("-live", StringComparison.Ordinal))
         {
             return new LiveDialect(ws);

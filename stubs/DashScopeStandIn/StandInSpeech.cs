@@ -216,15 +216,6 @@ public sealed class SpeechListener(int sampleRate, int silenceMs)
             _odd = pcm[i];
             _hasOdd = true;
         }
-        if (_inSentence)
-        {
-            var open = Current(null);
-            if (open.Text.Length > 0 && open.Text != _partial)
-            {
-                _partial = open.Text;
-                events.Add(new HeardEvent(HeardKind.Partial, open));
-            }
-        }
         return events;
     }
 
@@ -259,6 +250,16 @@ public sealed class SpeechListener(int sampleRate, int silenceMs)
             }
             _voiced.Add(sample);
             _lastLoud = _position;
+            if (_voiced.Count % _toneSamples == 0)
+            {
+                // Each whole tone may complete a character: the open sentence has grown.
+                var open = Current(null);
+                if (open.Text.Length > 0 && open.Text != _partial)
+                {
+                    _partial = open.Text;
+                    events.Add(new HeardEvent(HeardKind.Partial, open));
+                }
+            }
         }
         _position++;
         if (_inSentence && !loud && _position - _lastLoud - 1 >= _silenceSamples)

@@ -1,0 +1,116 @@
+// Stand-in for DashScope's service, for local runs and tests: the live translation dialect of
+// /api-ws/v1/realtime. Its "translation" marks each heard sentence with the target language and
+// applies the session's corpus phrases; no real translation is done.
+using System.Text.Json.Nodes;
+
+namespace DashScopeStandIn;
+
+/// <summary>The translation dialect: heard sentences come back transcribed, then translated.</summary>
+public sealed class TranslateDialect(Ws ws) : Dialect(ws)
+{
+    private SpeechListener? _listener;
+    private long _heardMs;
+    private int _imageTokens;
+    private string? _itemId;
+
+    private int InputRate => Session["sample_rate"]?.GetValue<int>() ?? 16000;
+
+    public override async Task<bool> HandleAsync(string type, JsonObject frame)
+    {
+        switch (type)
+        {
+            case "session.update":
+                await UpdateSessionAsync(frame);
+                _listener = null;
+                return false;
+            case "input_audio_buffer.append":
+                await AppendAsync(Base64Audio(frame, "audio"));
+                return false;
+            case "input_image_buffer.append":
+                // An image counts a token per KiB in the next response's input.
+                _imageTokens += Base64Audio(frame, "image").Length / 1024 + 1;
+                return false;
+            case "session.finish":
+                await SendAsync("session.finished", new JsonObject());
+                return true;
+            default:
+                await UnknownAsync(type);
+                return false;
+        }
+    }
+
+    private async Task AppendAsync(byte[] audio)
+    {
+        _heardMs += StandInSpeech.DurationMs(audio.Length, InputRate);
+        _listener ??= new SpeechListener(InputRate, SilenceMs(StandInSpeech.DefaultSilenceMs));
+        foreach (var e in _listener.Feed(audio))
+        {
+            switch (e.Kind)
+            {
+                case HeardKind.Begin:
+                    _itemId = NextId("item");
+                    break;
+                case HeardKind.Partial:
+                    await SendAsync("conversation.item.input_audio_transcription.text", new JsonObject { ["item_id"] = _itemId, ["text"] = e.Sentence.Text });
+                    break;
+                default:
+                    await SendAsync("conversation.item.input_audio_transcription.completed", new JsonObject { ["item_id"] = _itemId, ["transcript"] = e.Sentence.Text });
+                    await TranslateAsync(e.Sentence.Text);
+                    break;
+            }
+        }
+    }
+
+    /// <summary>The sentence with each corpus phrase replaced by its translation, marked with the target language.</summary>
+    private string Translation(string sentence)
+    {
+        foreach (var (phrase, translation) in Session["translation"]?["corpus"]?["phrases"] as JsonObject ?? [])
+        {
+            sentence = sentence.Replace(phrase, translation?.GetValue<string>() ?? string.Empty, StringComparison.Ordinal);
+        }
+        return $"[{Session["translation"]?["language"]?.GetValue<string>() ?? "en"}] {sentence}";
+    }
+
+    private async Task TranslateAsync(string sentence)
+    {
+        string responseId = NextId("resp");
+        string itemId = NextId("item");
+        string translation = Translation(sentence);
+        await SendAsync("response.created", new JsonObject { ["response"] = new JsonObject { ["id"] = responseId, ["status"] = "in_progress" } });
+        long spokenMs = 0;
+        if (Speaks)
+        {
+            await SendAsync("response.audio_transcript.delta", new JsonObject { ["item_id"] = itemId, ["delta"] = translation });
+            byte[] audio = StandInSpeech.Synthesize(translation, OutputRate);
+            spokenMs = StandInSpeech.DurationMs(audio.Length, OutputRate);
+            await SendAsync("response.audio.delta", new JsonObject { ["item_id"] = itemId, ["delta"] = Convert.ToBase64String(audio) });
+            await SendAsync("response.audio.done", new JsonObject { ["item_id"] = itemId });
+            await SendAsync("response.audio_transcript.done", new JsonObject { ["item_id"] = itemId, ["transcript"] = translation });
+        }
+        else
+        {
+            await SendAsync("response.text.delta", new JsonObject { ["item_id"] = itemId, ["delta"] = translation });
+            await SendAsync("response.text.done", new JsonObject { ["item_id"] = itemId, ["text"] = translation });
+        }
+        int inAudio = AudioTokens(_heardMs), outAudio = AudioTokens(spokenMs), outText = TextTokens(translation);
+        int input = inAudio + _imageTokens;
+        await SendAsync("response.done", new JsonObject
+        {
+            ["response"] = new JsonObject
+            {
+                ["id"] = responseId,
+                ["status"] = "completed",
+                ["usage"] = new JsonObject
+                {
+                    ["total_tokens"] = input + outText + outAudio,
+                    ["input_tokens"] = input,
+                    ["output_tokens"] = outText + outAudio,
+                    ["input_tokens_details"] = new JsonObject { ["audio_tokens"] = inAudio, ["image_tokens"] = _imageTokens },
+                    ["output_tokens_details"] = new JsonObject { ["text_tokens"] = outText, ["audio_tokens"] = outAudio },
+                },
+            },
+        });
+        _heardMs = 0;
+        _imageTokens = 0;
+    }
+}

@@ -32,7 +32,7 @@ public sealed class LiveDialect(Ws ws) : Dialect(ws)
                 _listener = null;
                 return false;
             case "session.input_audio.append":
-                await AppendAsync(Base64Audio(frame, "audio"));
+                await AppendAsync(Base64(frame, "audio"));
                 return false;
             case "session.input_audio.mute":
             case "session.input_audio.unmute":

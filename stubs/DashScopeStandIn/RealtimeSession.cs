@@ -120,7 +120,7 @@ public abstract class Dialect(Ws ws)
     /// <summary>Silence that ends a turn: turn_detection.silence_duration_ms, else the given default.</summary>
     protected int SilenceMs(int fallback) => Session["turn_detection"]?["silence_duration_ms"]?.GetValue<int>() ?? fallback;
 
-    protected static byte[] Base64Audio(JsonObject frame, string name)
+    protected static byte[] Base64(JsonObject frame, string name)
     {
         try
         {
@@ -130,6 +130,30 @@ public abstract class Dialect(Ws ws)
         {
             return [];
         }
+    }
+
+    /// <summary>
+    /// Says the text: transcript deltas a word at a time with stand-in speech when modalities ask
+    /// for audio, else text deltas. Returns how long the speech is, in milliseconds.
+    /// </summary>
+    protected async Task<long> SayAsync(string itemId, string text)
+    {
+        string prefix = Speaks ? "response.audio_transcript" : "response.text";
+        string[] words = text.Split(' ');
+        for (int i = 0; i < words.Length; i++)
+        {
+            await SendAsync(prefix + ".delta", new JsonObject { ["item_id"] = itemId, ["delta"] = i < words.Length - 1 ? words[i] + " " : words[i] });
+        }
+        long spokenMs = 0;
+        if (Speaks)
+        {
+            byte[] audio = StandInSpeech.Synthesize(text, OutputRate);
+            spokenMs = StandInSpeech.DurationMs(audio.Length, OutputRate);
+            await SendAsync("response.audio.delta", new JsonObject { ["item_id"] = itemId, ["delta"] = Convert.ToBase64String(audio) });
+            await SendAsync("response.audio.done", new JsonObject { ["item_id"] = itemId });
+        }
+        await SendAsync(prefix + ".done", new JsonObject { ["item_id"] = itemId, [Speaks ? "transcript" : "text"] = text });
+        return spokenMs;
     }
 
     /// <summary>A token per 4 bytes of text.</summary>
@@ -181,7 +205,7 @@ public sealed class RealtimeDialect(Ws ws) : Dialect(ws)
                 _listener = null;
                 return false;
             case "input_audio_buffer.append":
-                await AppendAsync(Base64Audio(frame, "audio"));
+                await AppendAsync(Base64(frame, "audio"));
                 return false;
             case "input_audio_buffer.commit":
                 await CommitAsync();
@@ -290,27 +314,17 @@ public sealed class RealtimeDialect(Ws ws) : Dialect(ws)
             reply = string.Empty;
             content = call;
         }
-        else if (Speaks)
-        {
-            string itemId = NextId("item");
-            string[] words = reply.Split(' ');
-            for (int i = 0; i < words.Length; i++)
-            {
-                await SendAsync("response.audio_transcript.delta", new JsonObject { ["item_id"] = itemId, ["delta"] = i < words.Length - 1 ? words[i] + " " : words[i] });
-            }
-            byte[] audio = StandInSpeech.Synthesize(reply, OutputRate);
-            spokenMs = StandInSpeech.DurationMs(audio.Length, OutputRate);
-            await SendAsync("response.audio.delta", new JsonObject { ["item_id"] = itemId, ["delta"] = Convert.ToBase64String(audio) });
-            await SendAsync("response.audio.done", new JsonObject { ["item_id"] = itemId });
-            await SendAsync("response.audio_transcript.done", new JsonObject { ["item_id"] = itemId, ["transcript"] = reply });
-            content = new JsonObject { ["type"] = "message", ["role"] = "assistant", ["content"] = new JsonArray(new JsonObject { ["type"] = "audio", ["transcript"] = reply }) };
-        }
         else
         {
-            string itemId = NextId("item");
-            await SendAsync("response.text.delta", new JsonObject { ["item_id"] = itemId, ["delta"] = reply });
-            await SendAsync("response.text.done", new JsonObject { ["item_id"] = itemId, ["text"] = reply });
-            content = new JsonObject { ["type"] = "message", ["role"] = "assistant", ["content"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = reply }) };
+            spokenMs = await SayAsync(NextId("item"), reply);
+            content = new JsonObject
+            {
+                ["type"] = "message",
+                ["role"] = "assistant",
+                ["content"] = new JsonArray(Speaks
+                    ? new JsonObject { ["type"] = "audio", ["transcript"] = reply }
+                    : new JsonObject { ["type"] = "text", ["text"] = reply }),
+            };
         }
         int inText = TextTokens(input + functionOutput), inAudio = AudioTokens(heardMs);
         int outText = TextTokens(reply + call?["arguments"]), outAudio = AudioTokens(spokenMs);

@@ -24,11 +24,11 @@ public sealed class TranslateDialect(Ws ws) : Dialect(ws)
                 _listener = null;
                 return false;
             case "input_audio_buffer.append":
-                await AppendAsync(Base64Audio(frame, "audio"));
+                await AppendAsync(Base64(frame, "audio"));
                 return false;
             case "input_image_buffer.append":
                 // An image counts a token per KiB in the next response's input.
-                _imageTokens += Base64Audio(frame, "image").Length / 1024 + 1;
+                _imageTokens += Base64(frame, "image").Length / 1024 + 1;
                 return false;
             case "session.finish":
                 await SendAsync("session.finished", new JsonObject());
@@ -74,24 +74,9 @@ public sealed class TranslateDialect(Ws ws) : Dialect(ws)
     private async Task TranslateAsync(string sentence)
     {
         string responseId = NextId("resp");
-        string itemId = NextId("item");
         string translation = Translation(sentence);
         await SendAsync("response.created", new JsonObject { ["response"] = new JsonObject { ["id"] = responseId, ["status"] = "in_progress" } });
-        long spokenMs = 0;
-        if (Speaks)
-        {
-            await SendAsync("response.audio_transcript.delta", new JsonObject { ["item_id"] = itemId, ["delta"] = translation });
-            byte[] audio = StandInSpeech.Synthesize(translation, OutputRate);
-            spokenMs = StandInSpeech.DurationMs(audio.Length, OutputRate);
-            await SendAsync("response.audio.delta", new JsonObject { ["item_id"] = itemId, ["delta"] = Convert.ToBase64String(audio) });
-            await SendAsync("response.audio.done", new JsonObject { ["item_id"] = itemId });
-            await SendAsync("response.audio_transcript.done", new JsonObject { ["item_id"] = itemId, ["transcript"] = translation });
-        }
-        else
-        {
-            await SendAsync("response.text.delta", new JsonObject { ["item_id"] = itemId, ["delta"] = translation });
-            await SendAsync("response.text.done", new JsonObject { ["item_id"] = itemId, ["text"] = translation });
-        }
+        long spokenMs = await SayAsync(NextId("item"), translation);
         int inAudio = AudioTokens(_heardMs), outAudio = AudioTokens(spokenMs), outText = TextTokens(translation);
         int input = inAudio + _imageTokens;
         await SendAsync("response.done", new JsonObject

@@ -51,7 +51,7 @@ public class LiveTranslatorTests
         Assert.Contains("我在阿里", partial);
         Assert.Equal(["我在阿里云工作。", "你好。"], sources);
         Assert.Equal(["[en] 我在Alibaba Cloud工作。", "[en] 你好。"], translations);
-        Assert.Equal(translations, deltas);
+        Assert.Equal(string.Concat(translations), string.Concat(deltas));
         Assert.True(audioBytes > 0);
         Assert.Equal(2, audioDone);
         var (first, next) = (summaries.First(), summaries.Last());

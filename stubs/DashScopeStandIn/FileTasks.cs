@@ -240,7 +240,7 @@ public sealed class FileTasks
                             ["text"] = s.Text,
                             ["sentence_id"] = s.Index,
                             ["speaker_id"] = diarization ? s.Index % Math.Max(1, speakers) : null,
-                            ["words"] = Words(s),
+                            ["words"] = StandInSpeech.WordsJson([s]),
                         }).ToArray()),
                     });
                 }
@@ -272,15 +272,6 @@ public sealed class FileTasks
         }
         return results;
     }
-
-    private static JsonArray Words(HeardSentence s) =>
-        new(s.Words.Select(w => (JsonNode)new JsonObject
-        {
-            ["begin_time"] = w.BeginMs,
-            ["end_time"] = w.EndMs,
-            ["text"] = w.Text,
-            ["punctuation"] = string.Empty,
-        }).ToArray());
 
     /// <summary>Flash: the last user message's audio, heard at once (one JSON) or as it grows (SSE).</summary>
     private static async Task FlashAsync(HttpContext context)
@@ -366,7 +357,7 @@ public sealed class FileTasks
                     ["end_time"] = end && sentences.Count > 0 ? sentences[^1].EndMs : null,
                     ["sentence_end"] = end,
                     ["channel_id"] = 0,
-                    ["words"] = new JsonArray(sentences.SelectMany(s => Words(s)).Select(w => w!.DeepClone()).ToArray()),
+                    ["words"] = StandInSpeech.WordsJson(sentences),
                 },
             },
             ["usage"] = end ? new JsonObject { ["duration"] = seconds } : null,

@@ -163,7 +163,7 @@ public sealed class InferenceSession(Ws ws)
                 };
                 if (_wordTimestamps)
                 {
-                    sentence["words"] = WordsOf(StandInSpeech.Recognize(audio[i], _sampleRate), beginMs);
+                    sentence["words"] = StandInSpeech.WordsJson(StandInSpeech.Recognize(audio[i], _sampleRate), beginMs);
                 }
                 await SendEventAsync("result-generated", new JsonObject
                 {
@@ -221,7 +221,7 @@ public sealed class InferenceSession(Ws ws)
                         ["begin_time"] = s.BeginMs,
                         ["end_time"] = s.EndMs,
                         ["text"] = s.Text,
-                        ["words"] = WordsOf([s], 0),
+                        ["words"] = StandInSpeech.WordsJson([s]),
                         ["sentence_begin"] = e.Kind == HeardKind.Begin,
                         ["sentence_end"] = e.Kind == HeardKind.End,
                     },
@@ -230,15 +230,6 @@ public sealed class InferenceSession(Ws ws)
             });
         }
     }
-
-    private static JsonArray WordsOf(List<HeardSentence> sentences, long offsetMs) =>
-        new(sentences.SelectMany(s => s.Words).Select(w => (JsonNode)new JsonObject
-        {
-            ["begin_time"] = w.BeginMs + offsetMs,
-            ["end_time"] = w.EndMs + offsetMs,
-            ["text"] = w.Text,
-            ["punctuation"] = string.Empty,
-        }).ToArray());
 
     /// <summary>One sentence of duplex synthesis: begin, audio, synthesis, end.</summary>
     private async Task SpeakSentenceAsync(string sentence)

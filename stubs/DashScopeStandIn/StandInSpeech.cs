@@ -2,6 +2,7 @@
 // recognition. Text becomes tones whose level encodes each UTF-8 byte, and such tones are read
 // back into the same text.
 using System.Text;
+using System.Text.Json.Nodes;
 
 namespace DashScopeStandIn;
 
@@ -138,6 +139,16 @@ public static class StandInSpeech
         }
         return mono;
     }
+
+    /// <summary>The words of the sentences as JSON, their times shifted by the offset.</summary>
+    public static JsonArray WordsJson(List<HeardSentence> sentences, long offsetMs = 0) =>
+        new(sentences.SelectMany(s => s.Words).Select(w => (JsonNode)new JsonObject
+        {
+            ["begin_time"] = w.BeginMs + offsetMs,
+            ["end_time"] = w.EndMs + offsetMs,
+            ["text"] = w.Text,
+            ["punctuation"] = string.Empty,
+        }).ToArray());
 
     /// <summary>Hears a whole recording: every sentence in it, the last one closed at the end.</summary>
     public static List<HeardSentence> Recognize(byte[] pcm, int sampleRate, int silenceMs = DefaultSilenceMs)

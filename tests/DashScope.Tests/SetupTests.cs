@@ -79,10 +79,12 @@ public class SetupTests
     public async Task A_blank_key_falls_back_to_the_environment()
     {
         string? saved = Environment.GetEnvironmentVariable("DASHSCOPE_API_KEY");
-        Environment.SetEnvironmentVariable("DASHSCOPE_API_KEY", "sk-from-env");
+        Environment.SetEnvironmentVariable("DASHSCOPE_API_KEY", StandIn.ApiKey);
         try
         {
-            await CreateAsync("funasr", "wss://dashscope.aliyuncs.com/api-ws/v1/inference", "  ");
+            // The stand-in accepts only its own key, so the start succeeds only with the variable's.
+            await using var cosy = new CosyVoiceSpeechSynthesizer(new CosyVoiceSynthesizerOptions { Url = StandIn.Inference, ApiKey = "  " });
+            await cosy.StartAsync();
         }
         finally
         {

@@ -15,7 +15,6 @@ public sealed class LiveDialect(Ws ws) : Dialect(ws)
     /// <summary>Conversation size at which the context window counts as full.</summary>
     private const double ContextChars = 2000;
 
-    private SpeechListener? _listener;
     private bool _muted;
     private long _receivedBytes;
     private long _spokenMs;
@@ -23,14 +22,10 @@ public sealed class LiveDialect(Ws ws) : Dialect(ws)
     private readonly HashSet<string> _delegations = [];
     private readonly List<string> _backendItems = [];
 
-    public override async Task<bool> HandleAsync(string type, JsonObject frame)
+    protected override async Task<bool?> HandleDialectAsync(string type, JsonObject frame)
     {
         switch (type)
         {
-            case "session.update":
-                await UpdateSessionAsync(frame);
-                _listener = null;
-                return false;
             case "session.input_audio.append":
                 await AppendAsync(Base64(frame, "audio"));
                 return false;
@@ -61,8 +56,7 @@ public sealed class LiveDialect(Ws ws) : Dialect(ws)
                 });
                 return true;
             default:
-                await UnknownAsync(type);
-                return false;
+                return null;
         }
     }
 
@@ -80,8 +74,8 @@ public sealed class LiveDialect(Ws ws) : Dialect(ws)
         }
         _receivedBytes += audio.Length;
         bool vad = Session["turn_detection"]?["type"]?.GetValue<string>() == "server_vad";
-        _listener ??= new SpeechListener(InputRate, vad ? SilenceMs(800) : StandInSpeech.DefaultSilenceMs);
-        foreach (var e in _listener.Feed(audio).Where(e => e.Kind == HeardKind.End))
+        Listener ??= new SpeechListener(InputRate, vad ? SilenceMs(800) : StandInSpeech.DefaultSilenceMs);
+        foreach (var e in Listener.Feed(audio).Where(e => e.Kind == HeardKind.End))
         {
             await SendAsync("session.input_transcript.delta", new JsonObject
             {
@@ -132,7 +126,7 @@ public sealed class LiveDialect(Ws ws) : Dialect(ws)
                     ["delegation_id"] = id,
                     ["task_id"] = NextId("task"),
                     ["summary"] = words,
-                    ["offset_ms"] = _listener?.PositionMs ?? 0,
+                    ["offset_ms"] = Listener?.PositionMs ?? 0,
                 });
                 await UsageAsync();
                 break;

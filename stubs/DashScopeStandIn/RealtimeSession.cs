@@ -79,8 +79,28 @@ public abstract class Dialect(Ws ws)
         return realtime ? new RealtimeDialect(ws) : null;
     }
 
+    /// <summary>Hears the session's input audio; a session.update starts a new one.</summary>
+    protected SpeechListener? Listener { get; set; }
+
     /// <summary>Handles a client event; true once the session has ended.</summary>
-    public abstract Task<bool> HandleAsync(string type, JsonObject frame);
+    public async Task<bool> HandleAsync(string type, JsonObject frame)
+    {
+        if (type == "session.update")
+        {
+            await UpdateSessionAsync(frame);
+            Listener = null;
+            return false;
+        }
+        if (await HandleDialectAsync(type, frame) is { } done)
+        {
+            return done;
+        }
+        await ErrorAsync("invalid_event", $"Event type '{type}' is not known here.");
+        return false;
+    }
+
+    /// <summary>Handles an event of the dialect: true once the session has ended, null for an unknown type.</summary>
+    protected abstract Task<bool?> HandleDialectAsync(string type, JsonObject frame);
 
     protected string NextId(string prefix) => prefix + "_" + Interlocked.Increment(ref _counter);
 
@@ -100,10 +120,8 @@ public abstract class Dialect(Ws ws)
             ["error"] = new JsonObject { ["type"] = "invalid_request_error", ["code"] = code, ["message"] = message },
         });
 
-    protected Task UnknownAsync(string type) => ErrorAsync("invalid_event", $"Event type '{type}' is not known here.");
-
     /// <summary>session.update: the given settings replace the kept ones; answered with the whole set.</summary>
-    protected Task UpdateSessionAsync(JsonObject frame, string updatedType = "session.updated")
+    private Task UpdateSessionAsync(JsonObject frame)
     {
         if (frame["session"] is JsonObject update)
         {
@@ -112,7 +130,7 @@ public abstract class Dialect(Ws ws)
                 Session[key] = value?.DeepClone();
             }
         }
-        return SendAsync(updatedType, new JsonObject { ["session"] = Session.DeepClone() });
+        return SendAsync("session.updated", new JsonObject { ["session"] = Session.DeepClone() });
     }
 
     protected bool Speaks => Session["modalities"] is not JsonArray m || m.Any(x => x?.GetValue<string>() == "audio");
@@ -187,7 +205,6 @@ public abstract class Dialect(Ws ws)
 public sealed class RealtimeDialect(Ws ws) : Dialect(ws)
 {
     private const int InputRate = 16000;
-    private SpeechListener? _listener;
     private readonly MemoryStream _buffer = new();
     private string? _itemId;
     private string? _input;
@@ -196,14 +213,10 @@ public sealed class RealtimeDialect(Ws ws) : Dialect(ws)
 
     private bool ServerTurns => Session["turn_detection"] is JsonObject || !Session.ContainsKey("turn_detection");
 
-    public override async Task<bool> HandleAsync(string type, JsonObject frame)
+    protected override async Task<bool?> HandleDialectAsync(string type, JsonObject frame)
     {
         switch (type)
         {
-            case "session.update":
-                await UpdateSessionAsync(frame);
-                _listener = null;
-                return false;
             case "input_audio_buffer.append":
                 await AppendAsync(Base64(frame, "audio"));
                 return false;
@@ -220,8 +233,7 @@ public sealed class RealtimeDialect(Ws ws) : Dialect(ws)
                 await SendAsync("session.finished", new JsonObject());
                 return true;
             default:
-                await UnknownAsync(type);
-                return false;
+                return null;
         }
     }
 
@@ -234,8 +246,8 @@ public sealed class RealtimeDialect(Ws ws) : Dialect(ws)
             _buffer.Write(audio);
             return;
         }
-        _listener ??= new SpeechListener(InputRate, SilenceMs(800));
-        foreach (var e in _listener.Feed(audio))
+        Listener ??= new SpeechListener(InputRate, SilenceMs(800));
+        foreach (var e in Listener.Feed(audio))
         {
             switch (e.Kind)
             {

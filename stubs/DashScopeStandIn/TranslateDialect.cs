@@ -8,21 +8,16 @@ namespace DashScopeStandIn;
 /// <summary>The translation dialect: heard sentences come back transcribed, then translated.</summary>
 public sealed class TranslateDialect(Ws ws) : Dialect(ws)
 {
-    private SpeechListener? _listener;
     private long _heardMs;
     private int _imageTokens;
     private string? _itemId;
 
     private int InputRate => Session["sample_rate"]?.GetValue<int>() ?? 16000;
 
-    public override async Task<bool> HandleAsync(string type, JsonObject frame)
+    protected override async Task<bool?> HandleDialectAsync(string type, JsonObject frame)
     {
         switch (type)
         {
-            case "session.update":
-                await UpdateSessionAsync(frame);
-                _listener = null;
-                return false;
             case "input_audio_buffer.append":
                 await AppendAsync(Base64(frame, "audio"));
                 return false;
@@ -34,16 +29,15 @@ public sealed class TranslateDialect(Ws ws) : Dialect(ws)
                 await SendAsync("session.finished", new JsonObject());
                 return true;
             default:
-                await UnknownAsync(type);
-                return false;
+                return null;
         }
     }
 
     private async Task AppendAsync(byte[] audio)
     {
         _heardMs += StandInSpeech.DurationMs(audio.Length, InputRate);
-        _listener ??= new SpeechListener(InputRate, SilenceMs(StandInSpeech.DefaultSilenceMs));
-        foreach (var e in _listener.Feed(audio))
+        Listener ??= new SpeechListener(InputRate, SilenceMs(StandInSpeech.DefaultSilenceMs));
+        foreach (var e in Listener.Feed(audio))
         {
             switch (e.Kind)
             {

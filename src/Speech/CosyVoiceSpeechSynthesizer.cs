@@ -246,13 +246,15 @@ public sealed class CosyVoiceSpeechSynthesizer : IAsyncDisposable
 
             while (await channel.Reader.WaitToReadAsync(ct).ConfigureAwait(false))
             {
+                // After completion or failure has been signalled, the loop stops once the current
+                // buffer is drained. The flag is read before draining, so a block that arrives just
+                // before completion is still drained.
+                bool done = completed.Task.IsCompleted;
                 while (channel.Reader.TryRead(out var block))
                 {
                     yield return block;
                 }
-                // After completion or failure has been signalled, the loop stops once the current
-                // buffer is drained.
-                if (completed.Task.IsCompleted)
+                if (done)
                 {
                     break;
                 }

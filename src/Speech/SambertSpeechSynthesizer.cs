@@ -148,11 +148,13 @@ public sealed class SambertSpeechSynthesizer : IAsyncDisposable
             _ = WaitFinishedInBackgroundAsync();
             while (await channel.Reader.WaitToReadAsync(ct).ConfigureAwait(false))
             {
+                // Once completion or failure is signalled, stop after draining what is already
+                // buffered instead of waiting for the writer to close. The flag is read before
+                // draining, so a frame that arrives just before completion is not left behind.
+                bool done = completed.Task.IsCompleted;
                 while (channel.Reader.TryRead(out ReadOnlyMemory<byte> chunk))
                     yield return chunk;
-                // Once completion or failure is signalled, stop after draining what is already
-                // buffered instead of waiting for the writer to close.
-                if (completed.Task.IsCompleted) break;
+                if (done) break;
             }
             // Failure is thrown only after the buffered audio has been yielded, so the caller
             // receives partial audio first.

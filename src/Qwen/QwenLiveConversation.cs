@@ -77,8 +77,8 @@ public sealed class QwenLiveConversation : IAsyncDisposable
         catch
         {
             // A failed or cancelled connect resets the state to 0, so the same instance can call
-            // ConnectAsync again.
-            Interlocked.Exchange(ref _state, 0);
+            // ConnectAsync again. A dispose or finish meanwhile (state 2) is kept.
+            Interlocked.CompareExchange(ref _state, 0, 1);
             throw;
         }
 

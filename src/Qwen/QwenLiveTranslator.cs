@@ -60,8 +60,8 @@ public sealed class QwenLiveTranslator : IAsyncDisposable {
             await _channel.ConnectAsync(BuildSessionUpdate(_options), _options.StartTimeout, ct).ConfigureAwait(false);
         } catch {
             // On any failure, cancellation included, the state returns to 0 so ConnectAsync can be
-            // retried on the same instance.
-            Interlocked.Exchange(ref _state, 0);
+            // retried on the same instance, unless a dispose or finish meanwhile set it to 2.
+            Interlocked.CompareExchange(ref _state, 0, 1);
             throw;
         }
         // SessionReady is raised only after the channel's connect has completed. The handler

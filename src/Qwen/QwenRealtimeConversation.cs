@@ -93,8 +93,8 @@ public sealed class QwenRealtimeConversation : IAsyncDisposable {
             await _channel.ConnectAsync(BuildSessionUpdate(_options), _options.StartTimeout, ct).ConfigureAwait(false);
         } catch {
             // Resetting to 0 on any failure, cancellation included, lets the caller retry
-            // ConnectAsync.
-            Interlocked.Exchange(ref _state, 0);
+            // ConnectAsync, unless a dispose or finish meanwhile set the state to 2.
+            Interlocked.CompareExchange(ref _state, 0, 1);
             throw;
         }
         SessionReady?.Invoke(this, _channel.SessionId!);

@@ -244,7 +244,7 @@ internal sealed class TaskProtocolConnection : IAsyncDisposable
 
             case "result-generated":
                 // 仅在任务已启动后分派用户回调（防止 start 前的异常事件泄漏）
-                if (_startedTcs.Task.IsCompletedSuccessfully)
+                if (IsStarted)
                 {
                     OnResultGenerated?.Invoke(payload!);
                 }

@@ -55,7 +55,7 @@ internal sealed class DashScopeWebSocketChannel : IAsyncDisposable
             _socket.Options.SetRequestHeader("X-DashScope-WorkSpace", workspaceId);
         }
         _socket.Options.SetRequestHeader("user-agent", DashScopeInfo.UserAgent);
-        _socket.Options.SetRequestHeader("x-dashscope-sdk-client", DashScopeInfo.SdkClient);
+        _socket.Options.SetRequestHeader(DashScopeInfo.SdkClientHeader, DashScopeInfo.SdkClient);
 
         // The linked source ends the handshake on either the caller's token or the connect
         // timeout; the catch filter below tells the two apart.

@@ -46,9 +46,9 @@ public sealed class QwenLiveTranslator : IAsyncDisposable {
 
     public Task ConnectAsync(CancellationToken ct = default) {
         // Only the first call from state 0 proceeds. A second call while connecting or connected,
-        // or any call after disposal, throws 240014.
+        // or any call after disposal, throws StateInvalid.
         if (Interlocked.CompareExchange(ref _state, 1, 0) != 0) {
-            throw new DashScopeException(240014, "会话已建立或已释放。");
+            throw new DashScopeException(DashScopeErrorCode.StateInvalid, "会话已建立或已释放。");
         }
         return ConnectCoreAsync(ct);
     }
@@ -175,7 +175,7 @@ public sealed class QwenLiveTranslator : IAsyncDisposable {
             case "error": {
                 var err = JsonRead.Prop(root, "error");
                 ErrorOccurred?.Invoke(this, new DashScopeErrorEventArgs {
-                    Code = 240080,
+                    Code = DashScopeErrorCode.ServerError,
                     ServerErrorCode = JsonRead.AsString(JsonRead.Prop(err, "code")),
                     ServerErrorMessage = JsonRead.AsString(JsonRead.Prop(err, "message")),
                     TaskId = SessionId

@@ -67,7 +67,7 @@ public sealed class QwenRealtimeConversation : IAsyncDisposable {
         // Live-dialect models are rejected at construction, before any channel exists, because
         // they use different frame names.
         if (ModelRouting.IsQwenAudioLiveModel(options.Model)) {
-            throw new DashScopeException(240002,
+            throw new DashScopeException(DashScopeErrorCode.IllegalParam,
                 $"{options.Model} 属于 Live 全双工方言（session.input_audio.append / session.close），请改用 DashScope.Qwen.QwenLiveConversation。");
         }
         _channel = new QwenRealtimeChannel(BuildUrl(options.Url, options.Model),
@@ -81,9 +81,9 @@ public sealed class QwenRealtimeConversation : IAsyncDisposable {
 
     public Task ConnectAsync(CancellationToken ct = default) {
         // Only the first call from state 0 proceeds. A second call while connecting or connected,
-        // or any call after disposal, throws 240014.
+        // or any call after disposal, throws StateInvalid.
         if (Interlocked.CompareExchange(ref _state, 1, 0) != 0) {
-            throw new DashScopeException(240014, "会话已建立或已释放。");
+            throw new DashScopeException(DashScopeErrorCode.StateInvalid, "会话已建立或已释放。");
         }
         return ConnectCoreAsync(ct);
     }
@@ -240,7 +240,7 @@ public sealed class QwenRealtimeConversation : IAsyncDisposable {
             case "error": {
                 var err = JsonRead.Prop(root, "error");
                 ErrorOccurred?.Invoke(this, new DashScopeErrorEventArgs {
-                    Code = 240080,
+                    Code = DashScopeErrorCode.ServerError,
                     ServerErrorCode = JsonRead.AsString(JsonRead.Prop(err, "code")),
                     ServerErrorMessage = JsonRead.AsString(JsonRead.Prop(err, "message")),
                     TaskId = SessionId

@@ -276,7 +276,7 @@ public sealed class FunAsrSpeechTranscriber : IAsyncDisposable
         // only one StartAsync move from 0 to 1, and any other call throws.
         if (Interlocked.CompareExchange(ref _state, 1, 0) != 0)
         {
-            throw new DashScopeException(240014,
+            throw new DashScopeException(DashScopeErrorCode.StateInvalid,
                 $"当前状态不允许 StartAsync（TaskId={TaskId}）。");
         }
 
@@ -307,7 +307,7 @@ public sealed class FunAsrSpeechTranscriber : IAsyncDisposable
         // Audio is accepted only in state 1. Once StopAsync has set state 2, further frames throw.
         if (_state != 1)
         {
-            throw new DashScopeException(240014,
+            throw new DashScopeException(DashScopeErrorCode.StateInvalid,
                 "识别任务未就绪（需 StartAsync 成功后、StopAsync 之前送音频）。");
         }
 
@@ -351,7 +351,7 @@ public sealed class FunAsrSpeechTranscriber : IAsyncDisposable
         // StopAsync is also allowed in state 2, so it can be called again after an earlier stop.
         if (_state != 1 && _state != 2)
         {
-            throw new DashScopeException(240014,
+            throw new DashScopeException(DashScopeErrorCode.StateInvalid,
                 $"当前状态不允许 StopAsync（TaskId={TaskId}）。");
         }
 

@@ -22,7 +22,7 @@ internal sealed class DashScopeHttp : IDisposable
         // pick up DNS changes.
         Client = new HttpClient(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(5) });
         // When this timeout expires, the send throws TaskCanceledException, which is mapped below
-        // to 240091.
+        // to ConnectionTimeout.
         Client.Timeout = timeout;
     }
 
@@ -39,7 +39,7 @@ internal sealed class DashScopeHttp : IDisposable
             request.Headers.TryAddWithoutValidation("X-DashScope-WorkSpace", workspaceId);
         }
         request.Headers.TryAddWithoutValidation("user-agent", DashScopeInfo.UserAgent);
-        request.Headers.TryAddWithoutValidation("x-dashscope-sdk-client", DashScopeInfo.SdkClient);
+        request.Headers.TryAddWithoutValidation(DashScopeInfo.SdkClientHeader, DashScopeInfo.SdkClient);
         return request;
     }
 
@@ -53,13 +53,13 @@ internal sealed class DashScopeHttp : IDisposable
         }
         catch (HttpRequestException e)
         {
-            throw new DashScopeException(240072, "HTTP 请求失败" + Suffix(context) + ": " + e.Message, innerException: e);
+            throw new DashScopeException(DashScopeErrorCode.HttpSendFailed, "HTTP 请求失败" + Suffix(context) + ": " + e.Message, innerException: e);
         }
         catch (TaskCanceledException e) when (!ct.IsCancellationRequested)
         {
             // Only a cancellation not requested through ct is treated as a timeout. Caller
             // cancellation propagates unchanged.
-            throw new DashScopeException(240091, "HTTP 请求超时" + Suffix(context), innerException: e);
+            throw new DashScopeException(DashScopeErrorCode.ConnectionTimeout, "HTTP 请求超时" + Suffix(context), innerException: e);
         }
 
         using (response)
@@ -73,7 +73,7 @@ internal sealed class DashScopeHttp : IDisposable
             }
             catch (Exception e)
             {
-                throw new DashScopeException(240073, "读取 HTTP 响应失败" + Suffix(context) + ": " + e.Message, innerException: e);
+                throw new DashScopeException(DashScopeErrorCode.HttpReceiveFailed, "读取 HTTP 响应失败" + Suffix(context) + ": " + e.Message, innerException: e);
             }
             if (!response.IsSuccessStatusCode)
             {
@@ -105,8 +105,8 @@ internal sealed class DashScopeHttp : IDisposable
         // A non-JSON body, or one without a message, falls back to the first 256 characters of raw
         // text.
         serverMessage ??= body.Length > 256 ? body[..256] : body;
-        // 401 and 403 map to 240070. Every other non-success status maps to 240075.
-        int code = statusCode == 401 || statusCode == 403 ? 240070 : 240075;
+        // 401 and 403 map to AuthFailed. Every other non-success status maps to HttpServerError.
+        int code = statusCode == 401 || statusCode == 403 ? DashScopeErrorCode.AuthFailed : DashScopeErrorCode.HttpServerError;
         return new DashScopeException(code, $"HTTP {statusCode}{Suffix(context)}: {serverMessage}", serverCode, serverMessage, requestId: requestId);
     }
 
@@ -140,7 +140,7 @@ internal sealed class DashScopeHttp : IDisposable
     /// Only the first 256 characters of the body go into the message.
     /// </summary>
     public static DashScopeException InvalidResponse(string what, string body) =>
-        new DashScopeException(240074, what + ": 响应不是合法 JSON 或缺少必需字段。原文: " + body[..Math.Min(256, body.Length)]);
+        new DashScopeException(DashScopeErrorCode.HttpResponseInvalid, what + ": 响应不是合法 JSON 或缺少必需字段。原文: " + body[..Math.Min(256, body.Length)]);
 
     public void Dispose() => Client.Dispose();
 }

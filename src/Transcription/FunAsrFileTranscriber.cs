@@ -45,18 +45,18 @@ public sealed class FunAsrFileTranscriber : IDisposable
         ArgumentNullException.ThrowIfNull(request);
         if (string.IsNullOrEmpty(request.Model))
         {
-            throw new DashScopeException(240002, "缺少 model。");
+            throw new DashScopeException(DashScopeErrorCode.IllegalParam, "缺少 model。");
         }
         // An empty file list is rejected before any HTTP call.
         if (request.FileUrls.Count == 0)
         {
-            throw new DashScopeException(240002, "缺少 file_urls。");
+            throw new DashScopeException(DashScopeErrorCode.IllegalParam, "缺少 file_urls。");
         }
 
         // 模型匹配先于 HTTP 调用；Flash 模型走单次同步协议，不适用本客户端。
         if (FunAsrModelRouting.IsFlashFileTransModel(request.Model))
         {
-            throw new DashScopeException(240002,
+            throw new DashScopeException(DashScopeErrorCode.IllegalParam,
                 $"模型 {request.Model} 属于 Flash 单次同步协议，请使用 FunAsrFlashFileTranscriber。");
         }
         // Models that are both realtime and async-file models pass. Only realtime-only models are
@@ -64,7 +64,7 @@ public sealed class FunAsrFileTranscriber : IDisposable
         if (ModelRouting.IsRealtimeTranscriptionModel(request.Model)
             && !FunAsrModelRouting.IsAsyncFileTransModel(request.Model))
         {
-            throw new DashScopeException(240002,
+            throw new DashScopeException(DashScopeErrorCode.IllegalParam,
                 $"模型 {request.Model} 只在实时语音识别（task 双工协议）上存在，不做录音文件转写："
                 + "本客户端请把 model 换成 qwen-audio-<版本>-asr-flash-filetrans 或 fun-asr / paraformer-v2，边说边出字改用 FunAsrSpeechTranscriber。");
         }
@@ -136,7 +136,7 @@ public sealed class FunAsrFileTranscriber : IDisposable
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
                 throw new DashScopeException(
-                    240093,
+                    DashScopeErrorCode.StopTimeout,
                     $"等待任务终结超时（{effectiveTimeout.TotalSeconds:0.#}s），TaskId={taskId}",
                     taskId: taskId);
             }
@@ -158,7 +158,7 @@ public sealed class FunAsrFileTranscriber : IDisposable
             catch (OperationCanceledException) when (!ct.IsCancellationRequested)
             {
                 throw new DashScopeException(
-                    240093,
+                    DashScopeErrorCode.StopTimeout,
                     $"等待任务终结超时（{effectiveTimeout.TotalSeconds:0.#}s），TaskId={taskId}",
                     taskId: taskId);
             }
@@ -200,7 +200,7 @@ public sealed class FunAsrFileTranscriber : IDisposable
         if (result.TaskStatus != FunAsrTaskStatus.Succeeded)
         {
             throw new DashScopeException(
-                240075,
+                DashScopeErrorCode.HttpServerError,
                 $"转写任务未成功：{result.TaskStatus} {result.Message}",
                 serverErrorCode: result.Code,
                 serverErrorMessage: result.Message,
@@ -223,7 +223,7 @@ public sealed class FunAsrFileTranscriber : IDisposable
             else if (firstError == null)
             {
                 firstError = new DashScopeException(
-                    240075,
+                    DashScopeErrorCode.HttpServerError,
                     "子任务失败: " + (subtask.Message ?? subtask.Code ?? subtask.SubtaskStatus.ToString()),
                     subtask.Code,
                     subtask.Message,
@@ -236,7 +236,7 @@ public sealed class FunAsrFileTranscriber : IDisposable
         if (outputs.Count == 0)
         {
             throw firstError ?? new DashScopeException(
-                240075,
+                DashScopeErrorCode.HttpServerError,
                 "任务成功但没有任何子任务结果。",
                 taskId: result.TaskId);
         }
@@ -301,7 +301,7 @@ public sealed class FunAsrFileTranscriber : IDisposable
         var node = DashScopeHttp.ParseJson(body) ?? throw DashScopeHttp.InvalidResponse($"查询任务 {fallbackTaskId}", body);
         // A missing output throws. A missing or non-array results leaves an empty subtask list.
         var output = JsonRead.Prop(node, "output")
-            ?? throw new DashScopeException(240075, $"查询任务缺少 output 节点，TaskId={fallbackTaskId}", taskId: fallbackTaskId);
+            ?? throw new DashScopeException(DashScopeErrorCode.HttpServerError, $"查询任务缺少 output 节点，TaskId={fallbackTaskId}", taskId: fallbackTaskId);
 
         var subtasks = new List<FileTranscriptionSubtask>();
         if (JsonRead.Prop(output, "results") is JsonArray rs)

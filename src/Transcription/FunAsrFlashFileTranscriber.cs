@@ -48,7 +48,7 @@ public sealed class FunAsrFlashFileTranscriber : IDisposable
             // Only the first 256 characters of the reply go into the message; a 1000-character
             // reply contributes 256, a 40-character one all 40.
             throw new DashScopeException(
-                240075,
+                DashScopeErrorCode.HttpServerError,
                 "Flash 转写未返回句终结果（sentence_end!=true）。原文: " + text[..Math.Min(256, text.Length)],
                 requestId: JsonRead.AsString(JsonRead.Prop(root, "request_id")));
         }
@@ -69,12 +69,12 @@ public sealed class FunAsrFlashFileTranscriber : IDisposable
         // file I/O.
         if (string.IsNullOrEmpty(r.Model))
         {
-            throw new DashScopeException(240002, "缺少 model。");
+            throw new DashScopeException(DashScopeErrorCode.IllegalParam, "缺少 model。");
         }
 
         if (string.IsNullOrEmpty(r.Audio))
         {
-            throw new DashScopeException(240002, "缺少 Audio。");
+            throw new DashScopeException(DashScopeErrorCode.IllegalParam, "缺少 Audio。");
         }
 
         // The name is checked by its form only; a name that passes is sent even if the service
@@ -85,7 +85,7 @@ public sealed class FunAsrFlashFileTranscriber : IDisposable
             string hint = ModelRouting.IsRealtimeTranscriptionModel(r.Model)
                 ? "该名字只在实时语音识别（task 双工协议）上存在，请改用 FunAsrSpeechTranscriber。"
                 : "将走异步报文并必然失败；异步两段式请改用 FunAsrFileTranscriber。";
-            throw new DashScopeException(240002, $"模型 {r.Model} 命名不符合 Flash 规则（qwen-audio-<版本>-asr-flash[-日期] 或 fun-asr-flash[-日期]）；{hint}");
+            throw new DashScopeException(DashScopeErrorCode.IllegalParam, $"模型 {r.Model} 命名不符合 Flash 规则（qwen-audio-<版本>-asr-flash[-日期] 或 fun-asr-flash[-日期]）；{hint}");
         }
 
         // A local file is read only after all name checks have passed.
@@ -208,7 +208,7 @@ public sealed class FunAsrFlashFileTranscriber : IDisposable
         catch (HttpRequestException ex)
         {
             // Only transport errors are wrapped; cancellation passes through unchanged.
-            throw new DashScopeException(240072, "Flash 转写请求失败: " + ex.Message, innerException: ex);
+            throw new DashScopeException(DashScopeErrorCode.HttpSendFailed, "Flash 转写请求失败: " + ex.Message, innerException: ex);
         }
 
         using HttpResponseMessage response = sent;

@@ -7,9 +7,9 @@ using DashScope.Internal;
 namespace DashScope.Speech;
 
 /// <summary>
-/// CosyVoice/Qwen 语音合成（<c>SpeechSynthesizer</c>）duplex 流式（design §6.5）。
+/// CosyVoice/Qwen 语音合成（<c>SpeechSynthesizer</c>）duplex 流式。
 /// 对应 dashscope-sdk-dotnet 的 CosyVoiceSpeechSynthesizer。
-/// 泛型 <c>function</c> 协议（参数名可插拔，design D-05/F-5）。
+/// 泛型 <c>function</c> 协议（参数名可插拔）。
 /// 生命周期异步：StartAsync → SendTextAsync(s) → StopAsync。
 /// </summary>
 public sealed class CosyVoiceSpeechSynthesizer : IAsyncDisposable
@@ -100,7 +100,7 @@ public sealed class CosyVoiceSpeechSynthesizer : IAsyncDisposable
 
     /// <summary>
     /// 结束合成（发 finish-task、等 task-finished）。
-    /// 状态既非活跃也非已停止时抛 <see cref="DashScopeErrorCode.StateInvalid"/>（design §5.5、AC-7）。
+    /// 状态既非活跃也非已停止时抛 <see cref="DashScopeErrorCode.StateInvalid"/>。
     /// </summary>
     public async Task StopAsync(CancellationToken ct = default)
     {
@@ -126,7 +126,7 @@ public sealed class CosyVoiceSpeechSynthesizer : IAsyncDisposable
         RaiseSynthesisCompleted();
     }
 
-    /// <summary>断开连接（会话即丢弃，design §5.5/§5.6）。</summary>
+    /// <summary>断开连接（会话即丢弃）。</summary>
     public Task CancelAsync() => _connection.CancelAsync();
 
     private void RaiseSynthesisCompleted()
@@ -306,7 +306,7 @@ public sealed class CosyVoiceSpeechSynthesizer : IAsyncDisposable
             JsonRead.Prop(sentence, "words")));
     }
 
-    /// <summary>泛型 function 协议 run-task 载荷（校验清单→parameters，design F-5）。</summary>
+    /// <summary>泛型 function 协议 run-task 载荷（校验清单→parameters）。</summary>
     internal static JsonObject BuildRunTaskPayload(CosyVoiceSynthesizerOptions o)
         => JsonNode.Parse(JsonBuilder.Build(w =>
         {

@@ -220,7 +220,7 @@ public static class ModelRouting
         {
             return false;
         }
-        basis = "qwen-audio-" + model[("qwen-audio-".Length)..index];
+        basis = "qwen-audio-" + model["qwen-audio-".Length..index];
         return true;
     }
 

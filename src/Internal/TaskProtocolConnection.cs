@@ -178,9 +178,9 @@ internal sealed class TaskProtocolConnection : IAsyncDisposable
         return SendFinishAndWaitAsync(frame, stopTimeout, ct);
     }
 
-    private async Task<JsonObject> SendFinishAndWaitAsync(string f, TimeSpan timeout, CancellationToken token)
+    private async Task<JsonObject> SendFinishAndWaitAsync(string finishFrame, TimeSpan timeout, CancellationToken token)
     {
-        await (_channel ?? throw NotConnected()).SendTextAsync(f, token).ConfigureAwait(false);
+        await (_channel ?? throw NotConnected()).SendTextAsync(finishFrame, token).ConfigureAwait(false);
         return await AwaitFinishedAsync(timeout, token).ConfigureAwait(false);
     }
 

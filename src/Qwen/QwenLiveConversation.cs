@@ -119,7 +119,7 @@ public sealed class QwenLiveConversation : IAsyncDisposable
             writer.WritePropertyName("item");
             // The item is serialized as it stands and embedded raw, so its shape is the caller's
             // responsibility.
-            writer.WriteRawValue(item.ToJsonString()!);
+            writer.WriteRawValue(item.ToJsonString());
         });
         return _channel.SendRawEventAsync(frame, ct);
     }
@@ -166,7 +166,7 @@ public sealed class QwenLiveConversation : IAsyncDisposable
         string frame = QwenEventFrames.Build("response.item.create", writer =>
         {
             writer.WritePropertyName("item");
-            writer.WriteRawValue(item.ToJsonString()!);
+            writer.WriteRawValue(item.ToJsonString());
         });
         return _channel.SendRawEventAsync(frame, ct);
     }
@@ -177,7 +177,7 @@ public sealed class QwenLiveConversation : IAsyncDisposable
         string frame = responseOptions is null ? QwenEventFrames.Simple("response.create") : QwenEventFrames.Build("response.create", writer =>
         {
             writer.WritePropertyName("response");
-            writer.WriteRawValue(responseOptions.ToJsonString()!);
+            writer.WriteRawValue(responseOptions.ToJsonString());
         });
         return _channel.SendRawEventAsync(frame, ct);
     }
@@ -187,8 +187,7 @@ public sealed class QwenLiveConversation : IAsyncDisposable
     public async Task FinishAsync(CancellationToken ct = default)
     {
         // Once finished or disposed this returns without sending another session.close.
-        int current = _state;
-        if (current == 2)
+        if (_state == 2)
         {
             return;
         }

@@ -114,7 +114,7 @@ public sealed class QwenLiveTranslator : IAsyncDisposable {
                 var delta = JsonRead.AsString(JsonRead.Prop(root, "text"));
                 var stash = JsonRead.AsString(JsonRead.Prop(root, "stash"));
                 SourceTranscriptUpdated?.Invoke(this, new QwenTranscriptEventArgs(
-                    !string.IsNullOrEmpty(delta) ? delta! : (stash ?? string.Empty),
+                    !string.IsNullOrEmpty(delta) ? delta : (stash ?? string.Empty),
                     JsonRead.AsString(JsonRead.Prop(root, "item_id"))));
                 return;
             }
@@ -151,7 +151,7 @@ public sealed class QwenLiveTranslator : IAsyncDisposable {
                 // Empty or missing audio deltas raise nothing. The payload is base64-decoded
                 // before the event fires.
                 if (!string.IsNullOrEmpty(delta)) {
-                    TranslatedAudioChunk?.Invoke(this, new QwenAudioChunkEventArgs(Convert.FromBase64String(delta!)));
+                    TranslatedAudioChunk?.Invoke(this, new QwenAudioChunkEventArgs(Convert.FromBase64String(delta)));
                 }
                 return;
             }

@@ -194,7 +194,7 @@ public sealed class QwenRealtimeConversation : IAsyncDisposable {
                 var delta = JsonRead.AsString(JsonRead.Prop(root, "text"));
                 var stash = JsonRead.AsString(JsonRead.Prop(root, "stash"));
                 UserTranscriptUpdated?.Invoke(this, new QwenTranscriptEventArgs(
-                    !string.IsNullOrEmpty(delta) ? delta! : (stash ?? string.Empty),
+                    !string.IsNullOrEmpty(delta) ? delta : (stash ?? string.Empty),
                     JsonRead.AsString(JsonRead.Prop(root, "item_id"))));
                 return;
             }
@@ -227,7 +227,7 @@ public sealed class QwenRealtimeConversation : IAsyncDisposable {
                 var delta = JsonRead.AsString(JsonRead.Prop(root, "delta"));
                 // Empty or missing audio deltas raise nothing.
                 if (!string.IsNullOrEmpty(delta)) {
-                    AssistantAudioChunk?.Invoke(this, new QwenAudioChunkEventArgs(Convert.FromBase64String(delta!)));
+                    AssistantAudioChunk?.Invoke(this, new QwenAudioChunkEventArgs(Convert.FromBase64String(delta)));
                 }
                 return;
             }

@@ -56,8 +56,7 @@ public sealed class SambertSpeechSynthesizer : IAsyncDisposable
             throw new ArgumentException("待合成文本不能为空。", nameof(text));
         // Only the first call moves the state from 0 to 1. It is reset only when starting fails,
         // so a finished instance can never start a second task.
-        int prev = Interlocked.CompareExchange(ref _state, 1, 0);
-        if (prev != 0)
+        if (Interlocked.CompareExchange(ref _state, 1, 0) != 0)
             throw new DashScopeException(DashScopeErrorCode.StateInvalid,
                 $"当前状态不允许 StartAsync（TaskId={TaskId}）。一个实例只跑一个任务。");
         var connection = new TaskProtocolConnection(
@@ -121,7 +120,7 @@ public sealed class SambertSpeechSynthesizer : IAsyncDisposable
         string text, [EnumeratorCancellation] CancellationToken ct = default)
     {
         // StartAsync 后把回调转 channel 并 yield。
-        Channel<ReadOnlyMemory<byte>> channel = System.Threading.Channels.Channel.CreateUnbounded<ReadOnlyMemory<byte>>();
+        Channel<ReadOnlyMemory<byte>> channel = Channel.CreateUnbounded<ReadOnlyMemory<byte>>();
         var completed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         DashScopeException? failure = null;
         // The channel is unbounded, so TryWrite fails only after the writer has been completed.
@@ -178,11 +177,11 @@ public sealed class SambertSpeechSynthesizer : IAsyncDisposable
 
     private void HandleResultGenerated(JsonObject payload)
     {
-        EventHandler<SambertSentenceEventArgs>? analysis = SentenceTimestamps;
+        EventHandler<SambertSentenceEventArgs>? handler = SentenceTimestamps;
         // With no subscriber, the sentence JSON is never read.
-        if (analysis is null) return;
+        if (handler is null) return;
         JsonNode? sentence = JsonRead.Prop(JsonRead.Prop(payload, "output"), "sentence");
-        analysis(this, new SambertSentenceEventArgs(
+        handler(this, new SambertSentenceEventArgs(
             JsonRead.AsInt(JsonRead.Prop(sentence, "begin_time")),
             JsonRead.AsInt(JsonRead.Prop(sentence, "end_time")),
             JsonRead.Prop(sentence, "words"),
@@ -200,15 +199,15 @@ public sealed class SambertSpeechSynthesizer : IAsyncDisposable
     /// <summary>释放。</summary>
     public async ValueTask DisposeAsync()
     {
-        TaskProtocolConnection? c = _connection;
+        TaskProtocolConnection? connection = _connection;
         // Nothing to release if StartAsync never created a connection.
-        if (c is null) return;
-        await c.DisposeAsync().ConfigureAwait(false);
+        if (connection is null) return;
+        await connection.DisposeAsync().ConfigureAwait(false);
     }
 
     /// <summary>构造 run-task payload（Sambert）：volume/rate/pitch 仅在取值有效时出现；
     /// 时间戳开关总是下发（未设置时为 false）。</summary>
-    internal static JsonObject BuildRunTaskPayload(SambertSynthesizerOptions o, string text) => (JsonNode.Parse(JsonBuilder.Build(w =>
+    internal static JsonObject BuildRunTaskPayload(SambertSynthesizerOptions o, string text) => JsonNode.Parse(JsonBuilder.Build(w =>
     {
         w.WriteStartObject();
         w.WriteString("task_group", "audio");
@@ -232,5 +231,5 @@ public sealed class SambertSpeechSynthesizer : IAsyncDisposable
         JsonBuilder.MergeRawObject(w, o.ExtraParametersJson);
         w.WriteEndObject();
         w.WriteEndObject();
-    }))!).AsObject();
+    }))!.AsObject();
 }

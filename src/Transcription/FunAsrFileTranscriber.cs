@@ -101,8 +101,8 @@ public sealed class FunAsrFileTranscriber : IDisposable
     public async Task<FileTranscriptionResult> QueryAsync(string taskId, CancellationToken ct = default)
     {
         // Escaping keeps a task ID containing '/' or '?' inside one path segment.
-        var http = _http.NewRequest(HttpMethod.Get, new Uri(_tasksBase + "/" + Uri.EscapeDataString(taskId)), _apiKey, _options.WorkspaceId);
-        var text = await _http.SendAsStringAsync(http, ct, $"查询任务 {taskId}").ConfigureAwait(false);
+        var httpRequest = _http.NewRequest(HttpMethod.Get, new Uri(_tasksBase + "/" + Uri.EscapeDataString(taskId)), _apiKey, _options.WorkspaceId);
+        var text = await _http.SendAsStringAsync(httpRequest, ct, $"查询任务 {taskId}").ConfigureAwait(false);
         return ParseQueryResponse(text, taskId);
     }
 
@@ -170,8 +170,8 @@ public sealed class FunAsrFileTranscriber : IDisposable
     {
         // This request is sent without the API key or workspace ID. The URL is used exactly as the
         // query returned it.
-        var http = _http.NewRequest(HttpMethod.Get, new Uri(transcriptionUrl), null, null);
-        var text = await _http.SendAsStringAsync(http, ct, "下载转写结果").ConfigureAwait(false);
+        var httpRequest = _http.NewRequest(HttpMethod.Get, new Uri(transcriptionUrl), null, null);
+        var text = await _http.SendAsStringAsync(httpRequest, ct, "下载转写结果").ConfigureAwait(false);
         var node = DashScopeHttp.ParseJson(text) ?? throw DashScopeHttp.InvalidResponse("下载转写结果", text);
         return ParseTranscriptionFile(node);
     }
@@ -247,8 +247,8 @@ public sealed class FunAsrFileTranscriber : IDisposable
     /// <summary>取消一个任务。</summary>
     public async Task CancelTaskAsync(string taskId, CancellationToken ct = default)
     {
-        var http = _http.NewRequest(HttpMethod.Post, new Uri(_tasksBase + "/" + Uri.EscapeDataString(taskId) + "/cancel"), _apiKey, _options.WorkspaceId);
-        await _http.SendAsStringAsync(http, ct, $"取消任务 {taskId}").ConfigureAwait(false);
+        var httpRequest = _http.NewRequest(HttpMethod.Post, new Uri(_tasksBase + "/" + Uri.EscapeDataString(taskId) + "/cancel"), _apiKey, _options.WorkspaceId);
+        await _http.SendAsStringAsync(httpRequest, ct, $"取消任务 {taskId}").ConfigureAwait(false);
     }
 
     internal static string BuildSubmitBody(FileTranscriptionRequest r)
